@@ -7,6 +7,7 @@ namespace QuabeDor {
     using System.Linq;
     using System.Text;
     using System.Globalization;
+    using System.Threading.Tasks;
     using System.Windows;
     using static QuabeDor.ChatWindow;
 
@@ -75,17 +76,19 @@ namespace QuabeDor {
                     }
                     ind++;
                 }
-                transport = new TSocket("localhost", (int)port);
+                // The socket transport connects as it is made.
+                transport = new Thrift.Transport.Client.TSocketTransport("localhost", (int)port, new Thrift.TConfiguration());
                 proto = new TBinaryProtocol(transport);
-                transport.Open();
                 client = new NiProExtProto_Tables.Client(proto);
                 // Only these four tables arrive through getUpdates. FILES rows are fetched
-                // separately through RequestHistory and getHistory.
-                client.Subscribe("CLIENTS_LIST");
-                client.Subscribe("ACTIVITY");
-                client.Subscribe("MESSAGES");
-                client.Subscribe("FILES_INFO");
-                _clientid = client.GetCurrentClient();
+                // separately through RequestHistory and getHistory. Every call runs on the thread
+                // pool and is waited for there: a bare wait on the UI thread would hang, since the
+                // awaits inside Thrift resume on that thread.
+                Task.Run(() => client.Subscribe("CLIENTS_LIST")).Wait();
+                Task.Run(() => client.Subscribe("ACTIVITY")).Wait();
+                Task.Run(() => client.Subscribe("MESSAGES")).Wait();
+                Task.Run(() => client.Subscribe("FILES_INFO")).Wait();
+                _clientid = Task.Run(() => client.GetCurrentClient()).Result;
             } catch (Exception e) {
                 Controller.WriteException(e, true);
                 if (Application.Current.MainWindow != null) {
@@ -355,7 +358,7 @@ namespace QuabeDor {
                                     f_up.Fields.Add("<null>");
                                 }
                             }
-                            client.Insert(f_up);
+                            Task.Run(() => client.Insert(f_up)).Wait();
                         } while (start < fcont.Length);
                         // Writes back the FILES_INFO row with only column 9 set to "0" and the
                         // rest "<null>". It goes out after all chunks are inserted.
@@ -380,7 +383,7 @@ namespace QuabeDor {
                         fl_hs.Fields.Add("<null>");
                         fl_hs.Fields.Add("<null>");
                         fl_hs.Fields.Add("<null>");
-                        client.Insert(fl_hs);
+                        Task.Run(() => client.Insert(fl_hs)).Wait();
                     }
                 }
 
@@ -415,14 +418,14 @@ namespace QuabeDor {
                     sl.Add(msg, msg);
                     _messages.Add(idsnd, sl);
                 }
-                // Unlike the key above, the window and unread bookkeeping use idfrom and idclient
-                // directly. For outgoing files this marks the recipient as unread.
-                var w = Controller.Windows.GetChatWindow(msg.idfrom);
+                // The window and unread bookkeeping use the same key. For outgoing files this marks
+                // the recipient as unread.
+                var w = Controller.Windows.GetChatWindow(idsnd);
                 if (w != null)
                 {
-                    if (1 == msg.unread && _unreadclients.Contains(msg.idclient))
+                    if (1 == msg.unread && _unreadclients.Contains(idsnd))
                     {
-                       _unreadclients.Remove(msg.idclient);
+                       _unreadclients.Remove(idsnd);
                     }
                     w.listBox1.Items.Refresh();
                     w.listBox1.ScrollIntoView(w.listBox1.Items[w.listBox1.Items.Count - 1]);
@@ -430,9 +433,9 @@ namespace QuabeDor {
                 }
                 else
                 {
-                    if (!_unreadclients.Contains(msg.idclient))
+                    if (!_unreadclients.Contains(idsnd))
                     {
-                        _unreadclients.Add(msg.idclient);
+                        _unreadclients.Add(idsnd);
                     }
                 }
             }
@@ -534,7 +537,7 @@ namespace QuabeDor {
         {
             TableUpdates res = new TableUpdates();
             try { 
-                res    = client.GetUpdates();
+                res    = Task.Run(() => client.GetUpdates()).Result;
                 foreach (var upd in res.Updates) {
                     if (upd.TableName == "MESSAGES")
                     {
@@ -585,7 +588,7 @@ namespace QuabeDor {
         {
             TableUpdates res = new TableUpdates();
             try {
-                res = client.GetHistory();
+                res = Task.Run(() => client.GetHistory()).Result;
                 foreach (var upd in res.Updates)
                 {
                     if (upd.TableName == "FILES")
@@ -638,15 +641,15 @@ namespace QuabeDor {
                 // (600+254)/255 = 3 blocks of 255, 255 and 90. Empty text gives 0 blocks, and
                 // nothing is sent.
                 int blockquantity = (Text.Length + 254) / 255;
+                // All blocks of one text share one message key, read once before the loop.
+                string key = Convert.ToString(DateTime.Now.Ticks);
                 string TextPart = Text;
                 while (TextPart.Length > 0) {
                     m.Fields = new List<string>();
                     m.Fields.Add("<null>");
                     m.Fields.Add(Convert.ToString(ClientId));
                     m.Fields.Add("<null>");
-                    // All blocks of one text share the tick value read at the time each block is
-                    // built. They can therefore differ across blocks.
-                    m.Fields.Add(Convert.ToString(DateTime.Now.Ticks));
+                    m.Fields.Add(key);
                     m.Fields.Add("<null>");
                     m.Fields.Add(Convert.ToString(block));
                     m.Fields.Add(Convert.ToString(blockquantity));
@@ -658,7 +661,7 @@ namespace QuabeDor {
                     // block.
                     TextPart = TextPart.Substring(Math.Min(TextPart.Length, 255), Math.Max(0, TextPart.Length - 255));
                     block++;
-                    if (!client.Insert(m))
+                    if (!Task.Run(() => client.Insert(m)).Result)
                     {
                         return false;
                     }
@@ -677,7 +680,7 @@ namespace QuabeDor {
         {
             bool b = false;
             try {
-                b = client.Delete("MESSAGES", Id);
+                b = Task.Run(() => client.Delete("MESSAGES", Id)).Result;
             } catch (Exception e) {
                 Controller.WriteException(e, true);
                 if (Application.Current.MainWindow != null) {
@@ -708,7 +711,7 @@ namespace QuabeDor {
                 m.Fields.Add("<null>");
                 m.Fields.Add("<null>");
                 m.Fields.Add(Convert.ToString(0));
-                b = client.Insert(m);
+                b = Task.Run(() => client.Insert(m)).Result;
             } catch (Exception e) {
                 Controller.WriteException(e, true);
                 if (Application.Current.MainWindow != null) {
@@ -742,7 +745,7 @@ namespace QuabeDor {
                 t.Fields.Add("164");
                 t.Fields.Add("<null>");
                 t.Fields.Add("<null>");
-                b = client.Insert(t);
+                b = Task.Run(() => client.Insert(t)).Result;
                 if (b)
                 {
                     // Registered only after the server accepts the row. The upload then runs when
@@ -777,7 +780,7 @@ namespace QuabeDor {
 			fl.Filters_		= new List<Filter>();
             fl.Filters_.Add(f);
             try {
-				client.RequestHistory("FILES", fl);
+				Task.Run(() => client.RequestHistory("FILES", fl)).Wait();
 			} catch (Exception e) {
                 Controller.WriteException(e, true);
                 if (Application.Current.MainWindow != null) {
@@ -787,7 +790,7 @@ namespace QuabeDor {
         }
         public void ReloadClient()
         {
-            _clientid = client.GetCurrentClient();
+            _clientid = Task.Run(() => client.GetCurrentClient()).Result;
         }
     }
 }
