@@ -64,11 +64,12 @@ namespace QuabeDor
             InitializeComponent();
             _user = user;
             Title = user.name;
-            listBox1.ItemsSource = Controller.Thrift.getMessages(user.key).Values;
+            var messages = Controller.Thrift.getMessages(user.key).Values;
+            listBox1.ItemsSource = messages;
             // Opening the chat reads it: the contact loses its unread mark, and its unread received
             // messages are marked read on the server. A file notice's id is not a MESSAGES row.
             Controller.Thrift._unreadclients.Remove(user.key);
-            foreach (Msg msg in Controller.Thrift.getMessages(user.key).Values)
+            foreach (Msg msg in messages)
                 if (MsgType.message == msg.msgtype && 1 == msg.incoming && 1 == msg.unread)
                 {
                     foreach (long id in msg._ids)
