@@ -384,6 +384,7 @@ namespace QuabeDor {
                         fl_hs.Fields.Add("<null>");
                         fl_hs.Fields.Add("<null>");
                         Task.Run(() => client.Insert(fl_hs)).Wait();
+                        _uploadingfiles.Remove(fname);
                     }
                 }
 
@@ -558,7 +559,7 @@ namespace QuabeDor {
                         {
                             this.processclear_CLIENTS_LIST();
                         }
-                        else
+                        else if (0 == upd.Deleted_id)
                         {
                             this.processupdate_CLIENTS_LIST(upd);
                         }
@@ -671,9 +672,8 @@ namespace QuabeDor {
                 if (Application.Current.MainWindow != null) {
                     Application.Current.MainWindow.Close();
                 }
+                return false;
             }
-                // Also reached after a caught fatal exception, so true does not prove that
-                // anything was sent.
                 return true;
         }
         public bool DeleteMessage(long Id)

@@ -158,7 +158,7 @@ namespace QuabeDor
         /// Backs the ShowAllUsers property. It is true from construction, so the full list shows
         /// until the "online only" menu item toggles it.
         /// </summary>
-        public static readonly DependencyProperty ShowAllUsersProperty = DependencyProperty.Register("ShowAllUsers", typeof(bool), typeof(ChatWindow), new UIPropertyMetadata(null));
+        public static readonly DependencyProperty ShowAllUsersProperty = DependencyProperty.Register("ShowAllUsers", typeof(bool), typeof(Window1), new UIPropertyMetadata(null));
         private DispatcherTimer _timer;                 //timer for polling DB updates
         private SortedList<string, Man> _users;         //all users in the list
         public List<Man> _users_online = new List<Man>();//list of online users
@@ -275,10 +275,14 @@ namespace QuabeDor
         {
             // SelectedIndex is used as an index into getDataContext(). This relies on the
             // DataContext being reset each time the source list changes.
+            if (-1 == listBox1.SelectedIndex)
+                return;
             OpenChatWindow(getDataContext()[listBox1.SelectedIndex]);
         }
         void SendFile_click(Object sender, EventArgs e)
         {
+            if (-1 == listBox1.SelectedIndex)
+                return;
             Man man = getDataContext()[listBox1.SelectedIndex];
             OpenFileDialog open = new OpenFileDialog();
             open.Title = "Выберите файл для отправки";
@@ -320,7 +324,7 @@ namespace QuabeDor
                             _users.Add("Всем", new Man() { key = -1, weight = "Всем", length = path, name = "Всем", bgcolor = "White" });
                             changed = true;
                         }
-                        else
+                        else if (0 == update.Deleted_id)
                         {
                             string path = "/QuabeDor;component/Resources/client_off.png";
                             // For client rows, Fields[1] is the id and Fields[2] is the name. The
