@@ -6,8 +6,8 @@ namespace QuabeDor
     public class Man
     {
         public long key { get; set; }
-        public string weight { get; set; }
-        public string length { get; set; }
+        public string status { get; set; }
+        public string icon { get; set; }
         public string name { get; set; }
         public string bgcolor { get; set; }
         public override string ToString()

@@ -28,7 +28,7 @@ namespace QuabeDor
             // letter icon whether or not it is online.
             if (Controller.Thrift._unreadclients.Contains(key))
                 return "/QuabeDor;component/Resources/letter.png";
-            // Online state comes from the main window's list, not from Man.weight, so the icon
+            // Online state comes from the main window's list, not from Man.status, so the icon
             // depends on _users_online being current at refresh time.
             foreach (Man man in Controller.Windows.GetMainWindow()._users_online)
                 if (man.key == key)
@@ -182,8 +182,8 @@ namespace QuabeDor
                 string path = "/QuabeDor;component/Resources/client_off.png";
                 // The "Всем" pseudo-user (key -1) goes into both lists and into the activity map.
                 // It is always present and always listed as online.
-                _users_online.Add(new Man() { key = -1, weight = "Всем", length = path, name = "Всем", bgcolor = "White" });
-                _users.Add("Всем", new Man() { key = -1, weight = "Всем", length = path, name = "Всем", bgcolor = "White" });
+                _users_online.Add(new Man() { key = -1, status = "Всем", icon = path, name = "Всем", bgcolor = "White" });
+                _users.Add("Всем", new Man() { key = -1, status = "Всем", icon = path, name = "Всем", bgcolor = "White" });
                 _user_by_actkey = new Dictionary<long, long>();
                 _user_by_actkey.Add(-1, -1);
                 ShowAllUsers = true;
@@ -321,7 +321,7 @@ namespace QuabeDor
                         {
                             _users.Clear();
                             string path = "/QuabeDor;component/Resources/client_off.png";
-                            _users.Add("Всем", new Man() { key = -1, weight = "Всем", length = path, name = "Всем", bgcolor = "White" });
+                            _users.Add("Всем", new Man() { key = -1, status = "Всем", icon = path, name = "Всем", bgcolor = "White" });
                             changed = true;
                         }
                         else if (0 == update.Deleted_id)
@@ -329,7 +329,7 @@ namespace QuabeDor
                             string path = "/QuabeDor;component/Resources/client_off.png";
                             // For client rows, Fields[1] is the id and Fields[2] is the name. The
                             // name is the sort key in _users.
-                            _users.Add(update.Fields[2], new Man() { key = Convert.ToInt64(update.Fields[1]), weight = "offline", length = path, name = update.Fields[2], bgcolor = "White" });
+                            _users.Add(update.Fields[2], new Man() { key = Convert.ToInt64(update.Fields[1]), status = "offline", icon = path, name = update.Fields[2], bgcolor = "White" });
                             changed = true;
                         }
                     }
@@ -345,11 +345,11 @@ namespace QuabeDor
                             // Our own login is not listed as online.
                             if (Convert.ToInt64(update.Fields[1]) != Controller.Thrift._clientid) //If not logoned ourselves
                             {
-                                _users_online.Add(new Man() { key = Convert.ToInt64(update.Fields[1]), weight = "online", length = path, name = update.Fields[2], bgcolor = "White" });
+                                _users_online.Add(new Man() { key = Convert.ToInt64(update.Fields[1]), status = "online", icon = path, name = update.Fields[2], bgcolor = "White" });
                                 foreach (Man man in _users.Values)
                                     if (man.key == Convert.ToInt64(update.Fields[1]))
                                     {
-                                        man.weight = "online";
+                                        man.status = "online";
                                         break;
                                     }
                             }
@@ -361,7 +361,7 @@ namespace QuabeDor
                             _user_by_actkey.Clear();
                             _users_online.Clear();
                             string path = "/QuabeDor;component/Resources/client_off.png";
-                            _users_online.Add(new Man() { key = -1, weight = "Всем", length = path, name = "Всем", bgcolor = "White" });
+                            _users_online.Add(new Man() { key = -1, status = "Всем", icon = path, name = "Всем", bgcolor = "White" });
                             _user_by_actkey.Add(-1, -1);
                         }
                         else if (_user_by_actkey.ContainsKey(update.Deleted_id))
@@ -370,7 +370,7 @@ namespace QuabeDor
                             foreach (Man man in _users.Values)
                                 if (man.key == deleteduserid)
                                 {
-                                    man.weight = "offline";
+                                    man.status = "offline";
                                     // The mapping is removed only when the client exists in
                                     // _users.
                                     _user_by_actkey.Remove(update.Deleted_id);
