@@ -104,7 +104,7 @@ namespace QuabeDor
     /// Orders a conversation. Rows of the same message key compare equal, so the blocks of one text
     /// merge through SetMessage; other rows go by time, then by key.
     /// </summary>
-    public class MsgComparerer : IComparer<ChatWindow.Msg>
+    public class MsgComparer : IComparer<ChatWindow.Msg>
     {
         public int Compare(ChatWindow.Msg x, ChatWindow.Msg y)
         {

@@ -22,7 +22,7 @@ namespace QuabeDor {
         private NiProExtProto_Tables.Client client;
         /// <summary>
         /// Conversations keyed by the other party's id, or by -1 for the broadcast entry. Each is
-        /// sorted by MsgComparerer, which also decides what counts as a duplicate key.
+        /// sorted by MsgComparer, which also decides what counts as a duplicate key.
         /// </summary>
         public Dictionary<long, SortedList<ChatWindow.Msg, ChatWindow.Msg>> _messages;
         public Dictionary<long, ChatWindow.Msg> _messagesbyid;
@@ -256,7 +256,7 @@ namespace QuabeDor {
                 }
                 if (_messages.ContainsKey(msg.idfrom))
                 {
-                    // SortedList equality comes from MsgComparerer. A row the comparer considers
+                    // SortedList equality comes from MsgComparer. A row the comparer considers
                     // equal merges into the existing entry, e.g. another block of the same
                     // multi-block text.
                     if (_messages[msg.idfrom].ContainsKey(msg))
@@ -268,7 +268,7 @@ namespace QuabeDor {
                 }
                 else
                 {
-                    var sl = new SortedList<ChatWindow.Msg, ChatWindow.Msg>(new MsgComparerer());
+                    var sl = new SortedList<ChatWindow.Msg, ChatWindow.Msg>(new MsgComparer());
                     sl.Add(msg, msg);
                     _messages.Add(msg.idfrom, sl);
                 }
@@ -415,7 +415,7 @@ namespace QuabeDor {
                 }
                 else
                 {
-                    var sl = new SortedList<ChatWindow.Msg, ChatWindow.Msg>(new MsgComparerer());
+                    var sl = new SortedList<ChatWindow.Msg, ChatWindow.Msg>(new MsgComparer());
                     sl.Add(msg, msg);
                     _messages.Add(idsnd, sl);
                 }
@@ -616,7 +616,7 @@ namespace QuabeDor {
         public SortedList<Msg, Msg> getMessages(long ClientId) {
             if (!_messages.ContainsKey(ClientId))
             {
-                _messages.Add(ClientId, new SortedList<Msg,Msg>(new MsgComparerer()));
+                _messages.Add(ClientId, new SortedList<Msg,Msg>(new MsgComparer()));
             }
             return _messages[ClientId];
         }
