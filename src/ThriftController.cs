@@ -77,7 +77,7 @@ namespace QuabeDor {
                     ind++;
                 }
                 // The socket transport connects as it is made.
-                transport = new Thrift.Transport.Client.TSocketTransport("localhost", (int)port, new Thrift.TConfiguration());
+                transport = new Thrift.Transport.Client.TSocketTransport("localhost", port, new Thrift.TConfiguration());
                 proto = new TBinaryProtocol(transport);
                 client = new NiProExtProto_Tables.Client(proto);
                 // Only these four tables arrive through getUpdates. FILES rows are fetched
@@ -136,7 +136,6 @@ namespace QuabeDor {
             msg.incoming = Convert.ToInt32(fields[8]);
             msg.date = fields[9];
             msg.unread = Convert.ToInt32(fields[10]);
-            var basePath = AppDomain.CurrentDomain.BaseDirectory;
             // An incoming flag of 1 selects the out.png icon. The same mapping is used for file
             // notices.
             if (1 == msg.incoming)
@@ -206,7 +205,6 @@ namespace QuabeDor {
             msg._blocks = new Dictionary<int, string>();
             msg._blocks.Add(msg.blocknum, msg.text);
             msg.unread = 1;
-            var basePath = AppDomain.CurrentDomain.BaseDirectory;
             if (1 == msg.incoming)
             {
                 msg.img = "/QuabeDor;component/Resources/out.png";
@@ -476,10 +474,9 @@ namespace QuabeDor {
                     var sd = new Microsoft.Win32.SaveFileDialog();
                     sd.Title = "Сохранить полученный файл";
                     sd.FileName = _filesbyid[df._fileid];
-                    bool? b = true;
                     // ShowDialog returns null or false on cancel. Only an explicit true writes the
                     // file.
-                    if (b == sd.ShowDialog())
+                    if (true == sd.ShowDialog())
                     {
                         var fstr = System.IO.File.Create(sd.FileName);
                         // SortedList iterates by ascending block number, so chunks are written in
@@ -497,7 +494,6 @@ namespace QuabeDor {
                 {
                     var df = new DownloadingFile();
                     df._fileid = fileid;
-                    Convert.ToInt32(upd.Fields[3]);
                     df._blocks = new SortedList<int, List<byte>>();
                     var la = new List<byte>();
                     // Each slot is inserted at position 0 from last to first, so the bytes end up
@@ -596,7 +592,7 @@ namespace QuabeDor {
                     {
                         if (upd.Fields.Count > 3)
                         {
-                            Trace.TraceInformation(upd.Fields[3].ToString() + "\n");
+                            Trace.TraceInformation(upd.Fields[3] + "\n");
                         }
                         processhist_FILES(upd);
                     }
@@ -710,7 +706,7 @@ namespace QuabeDor {
                 m.Fields.Add("<null>");
                 m.Fields.Add("<null>");
                 m.Fields.Add("<null>");
-                m.Fields.Add(Convert.ToString(0));
+                m.Fields.Add("0");
                 b = Task.Run(() => client.Insert(m)).Result;
             } catch (Exception e) {
                 Controller.WriteException(e, true);
