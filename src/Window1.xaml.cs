@@ -134,8 +134,8 @@ namespace QuabeDor
         public override object Convert(object value, System.Type targetType, object parameter, CultureInfo culture)
         {
             ChatWindow.MsgType type = (ChatWindow.MsgType)value;
-            // Any type other than the enum's default value is drawn in blue.
-            if (default(ChatWindow.MsgType) != type)
+            // Anything but a text message, that is a file notice, is drawn in blue.
+            if (ChatWindow.MsgType.message != type)
                 return "Blue";
             else
                 return "Black";
