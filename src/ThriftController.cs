@@ -748,14 +748,14 @@ namespace QuabeDor {
                     // the echoed FILES_INFO update arrives in processupdate_FILES_INFO.
                     _uploadingfiles.Add(fi.Name, new KeyValuePair<int, string>((int)ClientId, FileName));
                 }
-            } catch (UnauthorizedAccessException e2) {
-                Controller.WriteException(e2, false);
-            } catch (ArgumentException e3) {
-                Controller.WriteException(e3, false);
-            } catch (System.IO.IOException e4) {
-                Controller.WriteException(e4, false);
-            } catch (NotSupportedException e5) {
-                Controller.WriteException(e5, false);
+            } catch (UnauthorizedAccessException e) {
+                Controller.WriteException(e, false);
+            } catch (ArgumentException e) {
+                Controller.WriteException(e, false);
+            } catch (System.IO.IOException e) {
+                Controller.WriteException(e, false);
+            } catch (NotSupportedException e) {
+                Controller.WriteException(e, false);
             } catch (Exception e) {
                 Controller.WriteException(e, true);
                 if (Application.Current.MainWindow != null) {
